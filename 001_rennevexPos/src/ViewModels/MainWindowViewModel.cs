@@ -58,7 +58,7 @@ public partial class MainWindowViewModel : ViewModelBase
             ShowLogin();
             // The error is set after ShowLogin, because only then is CurrentPage the new login
             // page.
-            if (CurrentPage is LoginViewModel lvm) lvm.Error = msg;
+            if (CurrentPage is LoginViewModel lvm) lvm.ErrorMessage = msg;
         });
         if (svc.Session is not null) StartSession();   // сессия в памяти — сразу в кассу
         else ShowLogin();                              // нет сессии — ввод кода

@@ -458,14 +458,14 @@ public partial class SaleViewModel : ViewModelBase
         try
         {
             var created = await _svc.Api.QuickCreateProductAsync(new QuickCreateProductBody(
-                QuickCreateName.Trim(), QuickCreateBarcode, QuickCreatePrice, IsWeighed: false));
+                QuickCreateName.Trim(), QuickCreateBarcode, QuickCreatePrice, Weighed: false));
             var product = new PosProduct
             {
                 Id = created.id,
                 Name = created.name,
                 Barcodes = new[] { QuickCreateBarcode },
                 UnitCode = string.IsNullOrWhiteSpace(created.unitName) ? "шт" : created.unitName,
-                Packaging = created.packaging == 0 ? PosPackaging.Pieces : (PosPackaging)created.packaging,
+                Packaging = created.packaging == 0 ? PosPackaging.Piece : (PosPackaging)created.packaging,
                 VatPercent = 12,
                 VatEnabled = true,
                 Price = created.prices?.Count > 0 ? created.prices[0].amount : (QuickCreatePrice ?? 0),
@@ -684,7 +684,7 @@ public partial class SaleViewModel : ViewModelBase
         {
             Id = Guid.NewGuid(), Name = n, Barcodes = Array.Empty<string>(),
             UnitCode = unit, UnitShort = unit,
-            Packaging = weighed ? PosPackaging.Weighed : PosPackaging.Pieces,
+            Packaging = weighed ? PosPackaging.Weight : PosPackaging.Piece,
             VatPercent = 12, VatEnabled = true, Price = price, IsFavorite = true,
         };
         vm.Discount = 60;

@@ -21,6 +21,9 @@ public static partial class MassaK
     public const byte ENQ = 0x05, ACK = 0x06, DC1 = 0x11;
     public const byte SOH = 0x01, STX = 0x02, ETX = 0x03, EOT = 0x04;
 
+    // Сырые байты для диагностики: «01 02 30 03 04»
+    public static string ToHex(ReadOnlySpan<byte> raw) => BitConverter.ToString(raw.ToArray()).Replace('-', ' ');
+
     public readonly record struct Reading(decimal Kg, char Flag, string Unit, byte? Control, string RawHex);
 
     // ---------- разбор исходного кадра (байты, как пришли) ----------

@@ -13,4 +13,7 @@ public enum ScaleProto
 
     /// <summary>Весы CAS.</summary>
     Cas,
+
+    /// <summary>Весы CAS, непрерывная передача: строка веса без запроса 'W'.</summary>
+    CasC,
 }

@@ -8,7 +8,7 @@ public static class PaymentMath
     /// <summary>Допуск при сравнении внесённой суммы с суммой к оплате.</summary>
     private const decimal Eps = 0.005m;
 
-    public static PaymentResult Compute(decimal total, decimal paidCash, decimal paidCard)
+    public static PaymentResult Compute(decimal total, decimal paidCash, decimal paidCard = 0m)
     {
         var d = decimal.Round(total, 2);
         var paid = decimal.Round(paidCash + paidCard, 2);

@@ -1,0 +1,7 @@
+namespace rennevex.Pos.Tooling;
+
+// SKELETON: to be filled in.
+public static class BenchRunner
+{
+    public static int Run(string[] args) => 1;
+}
