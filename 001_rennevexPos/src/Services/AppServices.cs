@@ -73,6 +73,10 @@ public sealed class AppServices
             ConfigureApi(Session);
 
         RestoreScaleFromSettings();
+        // Весовые этикетки: ключи категории BarcodeSettings из kv; без записей — включены, префиксы по умолчанию.
+        WeightedSettings = rennevex.Shared.Barcodes.WeightedBarcodeSettings.Create(
+            Store.GetKv("BarcodeSettings.Enabled") != "false", Store.GetKv("BarcodeSettings.WeightPrefixes") ?? "",
+            Store.GetKv("BarcodeSettings.PricePrefixes") ?? "", int.TryParse(Store.GetKv("BarcodeSettings.CodeDigits"), out var d) ? d : 5);
     }
 
     /// <summary>Сервисы поверх готового хранилища, без сохранения токенов на диск (тесты).</summary>

@@ -113,7 +113,7 @@ public static class SmokeRunner
     }
 
     /// <summary>Засев через штатный ApplySync: <paramref name="big"/> ? 30 000 : 50.</summary>
-    private static List<Guid> SeedCatalog(PosStore store, bool big)
+    internal static List<Guid> SeedCatalog(PosStore store, bool big)
     {
         // Every seventh product (i % 7 == 0) is weighed in kg with Packaging 2; the rest are
         // pieces.

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         Brand.ApplyWindowIcon(this);
         Brand.ApplyLogo(this.FindControl<Image>("BrandLogo"));
 
-        // Адаптивная шапка: в окне < 1400 бейджи сжимаются, < 1100 скрываем точку магазина.
+        // Адаптивная шапка: в окне < 1400 бейджи сжимаются и скрывается точка магазина.
         this.GetObservable(BoundsProperty).Subscribe(new BoundsObserver(_ => ApplyTopBarDensity()));
     }
 
@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         // layout is skipped above.
         if (DataContext is MainWindowViewModel vm) vm.BadgesCompact = w < 1400;
         if (this.FindControl<StackPanel>("StoreMeta") is { } meta)
-            meta.IsVisible = w >= 1100;
+            meta.IsVisible = w >= 1400;
     }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)

@@ -13,6 +13,15 @@ namespace rennevex.Pos.Views
 {
     partial class SaleView
     {
+        public SaleView()
+        {
+            InitializeComponent();
+            // Строки чека рисует готовый шаблон строки (Build_3); фокус — сразу в поле скана.
+            LinesList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ViewModels.SaleLineVm>(
+                (_, _) => (Control)XamlClosure_3.Build_3(null));
+            AttachedToVisualTree += (_, _) => ScanBox.Focus();
+        }
+
         private partial class XamlClosure_3
         {
             /// <summary>
@@ -84,7 +93,7 @@ namespace rennevex.Pos.Views
                 costWarning.Orientation = Orientation.Horizontal;
                 costWarning.Spacing = 5d;
                 costWarning.Margin = new Thickness(0d, 4d, 0d, 0d);
-                costWarning.Bind(Visual.IsVisibleProperty, new Binding("ShowCostWarning"));
+                costWarning.Bind(Visual.IsVisibleProperty, new Binding("StockWarning") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull });
                 info.Children.Add(costWarning);
 
                 var warningIcon = new TextBlock();
@@ -95,7 +104,7 @@ namespace rennevex.Pos.Views
                 costWarning.Children.Add(warningIcon);
 
                 var warningText = new TextBlock();
-                warningText.Bind(TextBlock.TextProperty, new Binding("CostWarningText"));
+                warningText.Bind(TextBlock.TextProperty, new Binding("StockWarning"));
                 warningText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("PosWarn"));
                 warningText.FontSize = 13d;
                 warningText.FontWeight = FontWeight.Medium;
@@ -128,7 +137,7 @@ namespace rennevex.Pos.Views
                 // ItemsControl and reads DecrementCommand from its DataContext. Placing the row
                 // outside an ItemsControl leaves the binding unresolved and the button does
                 // nothing.
-                decrement.Bind(Button.CommandProperty, new Binding("DataContext.DecrementCommand")
+                decrement.Bind(Button.CommandProperty, new Binding("DataContext.DecLineCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                 });
@@ -152,7 +161,7 @@ namespace rennevex.Pos.Views
                 increment.Classes.Add("stepbtn");
                 increment.FontSize = 20d;
                 increment.Content = "+";
-                increment.Bind(Button.CommandProperty, new Binding("DataContext.IncrementCommand")
+                increment.Bind(Button.CommandProperty, new Binding("DataContext.IncLineCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                 });
@@ -181,7 +190,7 @@ namespace rennevex.Pos.Views
                 remove.BorderThickness = new Thickness(0d, 0d, 0d, 0d);
                 remove.HorizontalAlignment = HorizontalAlignment.Right;
                 remove.VerticalAlignment = VerticalAlignment.Center;
-                remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveCommand")
+                remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveLineCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) }
                 });

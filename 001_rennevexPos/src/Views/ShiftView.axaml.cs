@@ -4,5 +4,8 @@ namespace rennevex.Pos.Views;
 
 public partial class ShiftView : UserControl
 {
+    /// <summary>
+    /// InitializeComponent loads the XAML; constructing without it shows an empty control.
+    /// </summary>
     public ShiftView() => InitializeComponent();
 }

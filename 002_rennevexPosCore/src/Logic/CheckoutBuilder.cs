@@ -25,7 +25,7 @@ public static class Checkout
         var lines = cart.Lines.ToList();
         // Скидка на чек распределяется по строкам заранее: к собственной скидке
         // каждой строки добавляется её доля чековой скидки.
-        var distributed = DistributeCartDiscount(lines, cart.CartDiscount);
+        var distributed = DistributeCartDiscount(lines, cart.Totals().CartDiscount); // как в итогах: урезана под уменьшившиеся строки
 
         // Both amounts positive means mixed payment; otherwise any card amount means card, and
         // zero or negative amounts fall back to cash.

@@ -37,6 +37,9 @@ public record PosReturnLineDto
     /// <summary>Код единицы маркетплейса.</summary>
     public required string UnitCode { get; init; }
 
+    /// <summary>Штрихкод товара (показывается под наименованием).</summary>
+    public string? Barcode { get; init; }
+
     /// <summary>Краткое обозначение единицы измерения.</summary>
     public string UnitShort { get; init; } = "шт";
 
