@@ -65,6 +65,25 @@ public sealed class CheckoutService
 
     public bool HasOpenShift => CurrentShift != null;
 
+    /// <summary>Открыть смену на точке (с экрана продажи и со страницы смены) и запомнить её.
+    /// Null — на сервере нет наличного счёта.</summary>
+    public async Task<PosShift?> OpenShiftAsync(Guid retailPointId, decimal openingFloat)
+    {
+        var accounts = await _svc.Api!.ShiftAccountsAsync();
+        // Shifts are opened against the first account of kind 1, the cash account.
+        var cash = accounts.FirstOrDefault(a => a.kind == 1);  // 1=cash
+        if (cash is null) return null;
+
+        var resp = await _svc.Api.OpenShiftAsync(new OpenShiftBody(
+            retailPointId, cash.id, null, openingFloat));
+        // The shift is stored locally only after the server accepts it.
+        return CurrentShift = new PosShift
+        {
+            Id = resp.id, Number = resp.number, RetailPointId = retailPointId,
+            CashAccountId = cash.id, OpeningFloat = openingFloat,
+        };
+    }
+
     /// <summary>Результат проведения.</summary>
     public sealed record CommitResult(
         Guid     ClientSaleId,

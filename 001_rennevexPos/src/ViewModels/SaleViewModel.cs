@@ -372,20 +372,9 @@ public partial class SaleViewModel : ViewModelBase
         ShiftOpenBusy = true;
         try
         {
-            var accounts = await _svc.Api.ShiftAccountsAsync();
-            // Shifts are opened against the first account of kind 1, the cash account.
-            var cash = accounts.FirstOrDefault(a => a.kind == 1);  // 1=cash
-            if (cash is null) { Message = "Не найдена наличная касса (создайте счёт в админке)"; return; }
-
-            var resp = await _svc.Api.OpenShiftAsync(new OpenShiftBody(
-                rpId.Value, cash.id, null, ShiftOpenFloat ?? 0));
-            // The shift is stored locally only after the server accepts it, and payment then
-            // continues without a second click.
-            _svc.Checkout.CurrentShift = new PosShift
-            {
-                Id = resp.id, Number = resp.number, RetailPointId = rpId.Value,
-                CashAccountId = cash.id, OpeningFloat = ShiftOpenFloat ?? 0,
-            };
+            // Payment then continues without a second click.
+            if (await _svc.Checkout.OpenShiftAsync(rpId.Value, ShiftOpenFloat ?? 0) is null)
+            { Message = "Не найдена наличная касса (создайте счёт в админке)"; return; }
             IsShiftOpenPromptOpen = false;
             OpenPaymentModal();  // смена открыта — продолжаем в обычный модал оплаты
         }

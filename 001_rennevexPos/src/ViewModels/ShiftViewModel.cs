@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using rennevex.Pos.Core.Logic;
-using rennevex.Pos.Core.Models;
 using rennevex.Pos.Core.Sync;
 using rennevex.Pos.Services;
 
@@ -74,7 +73,7 @@ public partial class ShiftViewModel : ViewModelBase
         catch (Exception ex) { Message = "Не удалось получить отчёт смены: " + ex.Message; }
     }
 
-    /// <summary>Opens the shift the same way the sale screen does (SaleViewModel.ShiftOpenConfirmAsync).</summary>
+    /// <summary>Opens the shift through the checkout, as the sale screen does.</summary>
     [RelayCommand]
     private async Task OpenShiftAsync()
     {
@@ -85,24 +84,14 @@ public partial class ShiftViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            var accounts = await _svc.Api.ShiftAccountsAsync();
-            // Shifts are opened against the first account of kind 1, the cash account.
-            var cash = accounts.FirstOrDefault(a => a.kind == 1);  // 1=cash
-            if (cash is null) { Message = "Не найдена наличная касса (создайте счёт в админке)"; return; }
-
-            var resp = await _svc.Api.OpenShiftAsync(new OpenShiftBody(
-                rpId.Value, cash.id, null, OpeningFloat ?? 0));
-            _svc.Checkout.CurrentShift = new PosShift
-            {
-                Id = resp.id, Number = resp.number, RetailPointId = rpId.Value,
-                CashAccountId = cash.id, OpeningFloat = OpeningFloat ?? 0,
-            };
-            ShiftNumber = resp.number;
+            var resp = await _svc.Checkout.OpenShiftAsync(rpId.Value, OpeningFloat ?? 0);
+            if (resp is null) { Message = "Не найдена наличная касса (создайте счёт в админке)"; return; }
+            ShiftNumber = resp.Number;
             IsOpen = true;
             HasZ = false;
             Message = null;
-            OnShiftChanged?.Invoke(resp.number);
-            await LoadReportAsync(resp.id);
+            OnShiftChanged?.Invoke(resp.Number);
+            await LoadReportAsync(resp.Id);
         }
         catch (Exception ex) { Message = "Не удалось открыть смену: " + ex.Message; }
         finally { IsBusy = false; }
