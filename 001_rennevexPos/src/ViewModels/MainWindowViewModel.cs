@@ -281,6 +281,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     public void HandleHotkey(string key)
     {
+        if (CurrentPage is LoginViewModel) return;   // до входа кассира — никаких экранов кассы
         switch (key)
         {
             case "F2": if (_sale is not null) _sale.Message = "Введите название или штрихкод и нажмите Enter"; break;
@@ -300,6 +301,12 @@ public partial class MainWindowViewModel : ViewModelBase
             case "Escape":
                 if (IsPaymentOpen) ClosePayment();
                 else if (CurrentPage is ShiftViewModel or ReturnViewModel) BackToSale();
+                // Окна экрана продажи закрываются своей «Отменой», чек за ними не очищается.
+                else if (_sale is { IsScanPickerOpen: true }) _sale.ScanPickerCancelCommand.Execute(null);
+                else if (_sale is { IsWeightEntryOpen: true }) _sale.WeightEntryCancelCommand.Execute(null);
+                else if (_sale is { IsQuickCreateOpen: true }) _sale.QuickCreateCancelCommand.Execute(null);
+                else if (_sale is { IsShiftOpenPromptOpen: true }) _sale.ShiftOpenCancelCommand.Execute(null);
+                else if (_sale is { IsDiscountPromptOpen: true }) _sale.DiscountCancelCommand.Execute(null);
                 else _sale?.ClearCommand.Execute(null);
                 break;
         }
@@ -346,6 +353,8 @@ public partial class MainWindowViewModel : ViewModelBase
         };
         Payment = pvm;
         IsPaymentOpen = true;
+        // Оплата идёт только при открытой смене — она могла открыться с экрана продажи.
+        if (_svc?.Checkout.CurrentShift is { } shift) { ShiftNumber = shift.Number; IsShiftOpen = true; }
     }
 
     private void ClosePayment() { IsPaymentOpen = false; Payment = null; }

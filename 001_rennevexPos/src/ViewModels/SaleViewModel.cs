@@ -632,6 +632,7 @@ public partial class SaleViewModel : ViewModelBase
                 ProductId = l.ProductId, Name = l.Name, Unit = l.UnitShort, Price = l.UnitPrice,
                 Quantity = l.Quantity, Discount = l.Discount, IsWeighed = l.IsWeighed, Model = l,
             });
+            UpdateStockWarning(Lines[0]);
         }
         SelectedLine = Lines.FirstOrDefault();
         Recalc();

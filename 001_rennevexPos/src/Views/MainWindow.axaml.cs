@@ -49,6 +49,7 @@ public partial class MainWindow : Window
             Key.F9 => "F9",
             Key.F10 => "F10",
             Key.F12 => "F12",
+            Key.Enter when vm.IsPaymentOpen => "F12",   // «Провести» в окне оплаты, где бы ни был фокус
             Key.Escape => "Escape",
             Key.Delete => "Delete",
             _ => null
