@@ -277,7 +277,11 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsFirstLoad));
     }
     partial void OnLastSyncAtChanged(DateTime? value) => OnPropertyChanged(nameof(SyncBadge));
-    partial void OnCatalogEmptyChanged(bool value) => OnPropertyChanged(nameof(IsFirstLoad));
+    partial void OnCatalogEmptyChanged(bool value)
+    {
+        OnPropertyChanged(nameof(IsFirstLoad));
+        if (!value) _sale?.LoadFavorites();   // первая загрузка каталога принесла избранное
+    }
 
     public void HandleHotkey(string key)
     {

@@ -50,7 +50,7 @@ public partial class SaleViewModel : ViewModelBase
     [ObservableProperty]
     private bool _favoritesOpen = true;
 
-    private void LoadFavorites()
+    internal void LoadFavorites()
     {
         Favorites.Clear();
         if (_svc is not null)
