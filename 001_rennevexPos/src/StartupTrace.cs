@@ -42,7 +42,7 @@ public static class StartupTrace
     {
         try
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 "food-market-pos");
             Directory.CreateDirectory(dir);
             string text;

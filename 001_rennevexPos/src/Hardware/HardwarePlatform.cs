@@ -102,7 +102,7 @@ public sealed class PdfReceiptPrinter : IReceiptPrinter
     public async Task PrintAsync(ReceiptDoc doc, CancellationToken ct = default)
     {
         // «На обычный принтер» печатается текстовое представление чека в файл — его отправит на печать любой принтер/ПО.
-        var dir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "food-market-pos", "receipts");
+        var dir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create), "food-market-pos", "receipts");
         System.IO.Directory.CreateDirectory(dir);
         // The millisecond part keeps two receipts saved within the same second from overwriting
         // each other.

@@ -52,7 +52,7 @@ public sealed class AppServices
     public AppServices()
     {
         var root = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "food-market-pos");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "food-market-pos");
         Directory.CreateDirectory(root);
 
         Store = new PosStore(Path.Combine(root, "catalog.db"));
@@ -89,7 +89,7 @@ public sealed class AppServices
     }
 
     private static readonly string ScaleLogPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "food-market-pos", "scale.log");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "food-market-pos", "scale.log");
 
     /// <summary>
     /// Logging errors are swallowed so a disk problem never breaks scale polling.

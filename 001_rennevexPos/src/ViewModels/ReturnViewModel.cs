@@ -142,7 +142,7 @@ public partial class ReturnViewModel : ViewModelBase
         var vm = new ReturnViewModel { ReceiptNo = "000148" };
         vm.Show(new PosReturnLookupDto
         {
-            SaleId = Guid.NewGuid(), Number = "000148", Date = DateTime.Now.AddHours(-2),
+            SaleId = Guid.NewGuid(), Number = "000148", Date = new DateTime(2026, 3, 14, 12, 40, 0),
             Payment = PosSalePayment.Cash,
             Lines = new[]
             {

@@ -1,8 +1,10 @@
 using System;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using rennevex.Pos.ViewModels;
 
 namespace rennevex.Pos.Views;
@@ -20,6 +22,17 @@ public partial class MainWindow : Window
 
         // Адаптивная шапка: в окне < 1400 бейджи сжимаются и скрывается точка магазина.
         this.GetObservable(BoundsProperty).Subscribe(new BoundsObserver(_ => ApplyTopBarDensity()));
+
+        // Окно оплаты закрылось — скан снова идёт в поле скана экрана продажи.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is MainWindowViewModel vm)
+                vm.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == nameof(vm.IsPaymentOpen) && !vm.IsPaymentOpen)
+                        this.GetVisualDescendants().OfType<SaleView>().FirstOrDefault()?.FocusInput();
+                };
+        };
     }
 
     private void ApplyTopBarDensity()

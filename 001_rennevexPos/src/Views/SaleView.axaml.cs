@@ -3,10 +3,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Threading;
+using rennevex.Pos.ViewModels;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace rennevex.Pos.Views
@@ -16,11 +19,36 @@ namespace rennevex.Pos.Views
         public SaleView()
         {
             InitializeComponent();
-            // Строки чека рисует готовый шаблон строки (Build_3); фокус — сразу в поле скана.
+            // Строки чека рисует готовый шаблон строки (Build_3).
             LinesList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ViewModels.SaleLineVm>(
                 (_, _) => (Control)XamlClosure_3.Build_3(null));
-            AttachedToVisualTree += (_, _) => ScanBox.Focus();
+            // Сканер «печатает» туда, где фокус: при показе экрана, после кнопки и после закрытия
+            // окна ввод снова идёт в поле скана.
+            Loaded += (_, _) => { if (DataContext is SaleViewModel vm) vm.PropertyChanged += OnVmChanged; FocusInput(); };
+            Unloaded += (_, _) => { if (DataContext is SaleViewModel vm) vm.PropertyChanged -= OnVmChanged; };
+            AddHandler(Button.ClickEvent, (_, _) => FocusInput(), RoutingStrategies.Bubble, true);
         }
+
+        private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName is { } p && p.StartsWith("Is") && p.EndsWith("Open")) FocusInput();
+        }
+
+        /// <summary>Фокус — в поле открытого окна (вес, новый товар, размен, скидка), без окна — в поле скана.</summary>
+        public void FocusInput() => Dispatcher.UIThread.Post(() =>
+        {
+            Control? field = DataContext switch
+            {
+                SaleViewModel { IsWeightEntryOpen: true } => WeightBox,
+                SaleViewModel { IsQuickCreateOpen: true } => QuickCreateNameBox,
+                SaleViewModel { IsShiftOpenPromptOpen: true } => ShiftFloatBox,
+                SaleViewModel { IsDiscountPromptOpen: true } => DiscountBox,
+                SaleViewModel { IsScanPickerOpen: true } => null,
+                _ => ScanBox
+            };
+            // Повторный Focus у NumericUpDown забирает фокус у его поля — фокус уже внутри, не трогаем.
+            if (field is { IsKeyboardFocusWithin: false }) field.Focus();
+        }, DispatcherPriority.Loaded);
 
         private partial class XamlClosure_3
         {

@@ -25,7 +25,7 @@ public class FileTokenStore : ITokenStore
     {
         // CreateDirectory does nothing when the folder already exists, so calling this on every
         // start is harmless.
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "food-market-pos");
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "food-market-pos");
         Directory.CreateDirectory(dir);
         return Path.Combine(dir, "session.json");
     }
