@@ -29,11 +29,18 @@ public partial class MainWindow : Window
             if (DataContext is MainWindowViewModel vm)
                 vm.PropertyChanged += (_, e) =>
                 {
-                    if (e.PropertyName == nameof(vm.IsPaymentOpen) && !vm.IsPaymentOpen)
-                        this.GetVisualDescendants().OfType<SaleView>().FirstOrDefault()?.FocusInput();
+                    if (e.PropertyName == nameof(vm.IsPaymentOpen) && !vm.IsPaymentOpen) FocusSale();
                 };
         };
+        // Кнопки окна (кассир, «в минусе», весы, «Скрыть», тема) фокус себе не оставляют — иначе Enter
+        // сканера нажмёт их снова; кнопки окна оплаты фокус не трогают.
+        AddHandler(Button.ClickEvent, (_, _) =>
+        {
+            if (DataContext is MainWindowViewModel { IsPaymentOpen: false }) FocusSale();
+        }, RoutingStrategies.Bubble, true);
     }
+
+    private void FocusSale() => this.GetVisualDescendants().OfType<SaleView>().FirstOrDefault()?.FocusInput();
 
     private void ApplyTopBarDensity()
     {
