@@ -32,8 +32,8 @@ public partial class MainWindow : Window
                     if (e.PropertyName == nameof(vm.IsPaymentOpen) && !vm.IsPaymentOpen) FocusSale();
                 };
         };
-        // Кнопки окна (кассир, «в минусе», весы, «Скрыть», тема) фокус себе не оставляют — иначе Enter
-        // сканера нажмёт их снова; кнопки окна оплаты фокус не трогают.
+        // Кнопки экрана продажи и окна (кассир, «в минусе», весы, «Скрыть», тема) фокус себе не
+        // оставляют — иначе Enter сканера нажмёт их снова; кнопки окна оплаты фокус не трогают.
         AddHandler(Button.ClickEvent, (_, _) =>
         {
             if (DataContext is MainWindowViewModel { IsPaymentOpen: false }) FocusSale();

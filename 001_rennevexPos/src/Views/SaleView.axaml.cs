@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
@@ -22,11 +21,10 @@ namespace rennevex.Pos.Views
             // Строки чека рисует готовый шаблон строки (Build_3).
             LinesList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ViewModels.SaleLineVm>(
                 (_, _) => (Control)XamlClosure_3.Build_3(null));
-            // Сканер «печатает» туда, где фокус: при показе экрана, после кнопки и после закрытия
-            // окна ввод снова идёт в поле скана.
+            // Сканер «печатает» туда, где фокус: при показе экрана и после закрытия окна ввод снова
+            // идёт в поле скана (после кнопок — из MainWindow).
             Loaded += (_, _) => { if (DataContext is SaleViewModel vm) vm.PropertyChanged += OnVmChanged; FocusInput(); };
             Unloaded += (_, _) => { if (DataContext is SaleViewModel vm) vm.PropertyChanged -= OnVmChanged; };
-            AddHandler(Button.ClickEvent, (_, _) => FocusInput(), RoutingStrategies.Bubble, true);
         }
 
         private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
