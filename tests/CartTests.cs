@@ -28,7 +28,7 @@ public class CartTests
 
         var sale = Checkout.BuildSale(cart, t.Total + 200m, 0m, Ctx);
 
-        Assert.Equal((1500m, 1400m, 2, 96.43m), (t.Subtotal, t.Total, t.LineCount, t.Vat));
+        Assert.Equal((1500m, 1400m, 2, 90m), (t.Subtotal, t.Total, t.LineCount, t.Vat));   // НДС с оплаченной суммы: 840 × 12 / 112
         Assert.Equal(t.Total, sale.Lines.Sum(l => decimal.Round(l.UnitPrice * l.Quantity, 2) - l.Discount));
         Assert.Equal((PosSalePayment.Cash, Ctx.CashShiftId), (sale.Payment, sale.CashShiftId));
     }
@@ -44,10 +44,11 @@ public class CartTests
         Assert.Same(first, cart.AddProduct(piece, 2m));
         cart.SetLineDiscount(first, 50m);
         Assert.NotSame(first, cart.AddProduct(piece));
+        Assert.Equal(80m, cart.AddProduct(piece, 1m, 80m).UnitPrice);   // цена с этикетки — своя строка
         cart.AddProduct(cheese, 0.3m);
         cart.AddProduct(cheese, 0.3m);
 
-        Assert.Equal([3m, 1m, 0.3m, 0.3m], cart.Lines.Select(l => l.Quantity));
+        Assert.Equal([3m, 1m, 1m, 0.3m, 0.3m], cart.Lines.Select(l => l.Quantity));
         Assert.Throws<ArgumentException>(() => cart.AddProduct(cheese, 0m));
     }
 

@@ -81,6 +81,15 @@ public class SaleTests(Server server) : IClassFixture<Server>
         vm.ClearCommand.Execute(null);
         vm.ResumeCommand.Execute(null);
         Assert.Equal((0, 2, 1000m), (vm.ParkedCount, vm.ItemCount, vm.Total));
+
+        var choco = vm.Lines[0];
+        choco.Model!.Discount = 100m;      // скидка в строке шоколада
+        vm.SetLineQuantity(choco, 1);
+        vm.DiscountOpenCommand.Execute(null);
+        Assert.Equal(170m, vm.DiscountInput);
+        vm.DiscountInput = 1100m;          // меньше суммы 1170, но не меньше 1070 за вычетом скидки в строке
+        vm.DiscountConfirmCommand.Execute(null);
+        Assert.NotNull(vm.DiscountError);
     }
 
     [Fact]

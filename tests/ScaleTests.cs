@@ -66,7 +66,7 @@ public class ScaleTests
     }
 
     [Fact]
-    public async Task Discover_ReportsBusy_SkipsNegative_StopsBeforeBluetooth()
+    public async Task Discover_ReportsBusy_SkipsNegative_StopsBeforeBluetooth_HungPortNotReopened()
     {
         HardwareProbe.PortDesc[] ports = [new("COM7", Kind.Bluetooth, null), new("COM3", Kind.UsbSerial, null), new("COM5", Kind.Unknown, "Dev")];
         ISerialTransport Make(string port, int baud) => (port, baud) switch
@@ -82,5 +82,13 @@ public class ScaleTests
         Assert.Equal(("COM5", 9600, ScaleProto.MassaKFrame, 0.452m), (r.Device!.Port, r.Device.Baud, r.Device.Proto, r.Device.SampleKg));
         Assert.Equal(["COM3"], r.BusyPorts);
         Assert.Equal(["COM3", "COM5"], r.ScannedPorts.Order());
+
+        // Порт завис дольше таймаута: поиск ушёл дальше, на другой скорости порт больше не открывают.
+        using var hang = new ManualResetEventSlim();
+        var bauds = new System.Collections.Concurrent.ConcurrentBag<int>();
+        ISerialTransport Slow(string port, int baud) { bauds.Add(baud); if (baud == 57600) hang.Wait(2000); return new FakePort(); }
+        Assert.Null((await ScaleAutodiscovery.DiscoverAsync(null, Slow, [new("COM4", Kind.UsbSerial, null)], perPortMs: 100)).Device);
+        hang.Set();
+        Assert.False(SpinWait.SpinUntil(() => bauds.Contains(9600), 500));
     }
 }

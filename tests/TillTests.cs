@@ -52,6 +52,8 @@ public class TillTests(ShortTokenServer server) : IClassFixture<ShortTokenServer
         var (svc, w) = await RegisteredWindow();
 
         w.SwitchCashierCommand.Execute(null);
+        w.HandleHotkey("F10");
+        w.HandleHotkey("Escape");                 // до входа — ни смены, ни продажи
         var pin = Assert.IsType<LoginViewModel>(w.CurrentPage);
         Assert.Null(svc.Session);
         Assert.True(pin.IsPinMode);

@@ -553,9 +553,9 @@ public partial class SaleViewModel : ViewModelBase
     private void DiscountOpen()
     {
         if (_cart.IsEmpty) { Message = "Чек пуст — скидку дать не на что"; return; }
-        // The prompt is prefilled with the current total discount, which includes line discounts,
-        // not only the receipt discount.
-        DiscountInput = Discount > 0 ? Discount : null;
+        // The prompt is prefilled with the current receipt discount only; line discounts stay in
+        // their lines and are not offered again as a receipt discount.
+        DiscountInput = _cart.CartDiscount > 0 ? _cart.CartDiscount : null;
         DiscountError = null;
         IsDiscountPromptOpen = true;
     }
@@ -568,9 +568,10 @@ public partial class SaleViewModel : ViewModelBase
     {
         var amount = DiscountInput ?? 0;
         if (amount < 0) { DiscountError = "Скидка не может быть отрицательной"; return; }
-        // The discount must stay strictly below the subtotal so the total never reaches zero or
-        // below.
-        if (amount >= Subtotal) { DiscountError = $"Скидка должна быть меньше суммы чека ({Subtotal:N0} ₸)"; return; }
+        // The discount must stay strictly below the subtotal less line discounts so the total never
+        // reaches zero or below.
+        var limit = Subtotal - _cart.Totals().LineDiscounts;
+        if (amount >= limit) { DiscountError = $"Скидка должна быть меньше суммы чека ({limit:N0} ₸)"; return; }
         SetCartDiscount(amount);
         IsDiscountPromptOpen = false;
     }
@@ -605,6 +606,7 @@ public partial class SaleViewModel : ViewModelBase
         SelectedLine = null;
         Recalc();
         OnPropertyChanged(nameof(ParkedCount));
+        OnPropertyChanged(nameof(HasParked));
         Message = $"Чек отложен (отложенных: {_parked.Count})";
     }
 
@@ -617,6 +619,7 @@ public partial class SaleViewModel : ViewModelBase
         _cart.Restore(_parked.Pop());
         RebuildLines();
         OnPropertyChanged(nameof(ParkedCount));
+        OnPropertyChanged(nameof(HasParked));
         Message = "Отложенный чек возвращён";
     }
 

@@ -70,7 +70,7 @@ public sealed class PosStore : IDisposable
             .ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.UpdatedAt).First().Amount);
 
         using var tx = _cn.BeginTransaction();
-        var up = _cn.CreateCommand();
+        using var up = _cn.CreateCommand();
         up.Transaction = tx;
         up.CommandText = """
             INSERT INTO products(Id,Name,NameLower,Article,UnitCode,UnitShort,Packaging,VatPercent,VatEnabled,Price,IsArchived,UpdatedAt,IsFavorite,FavoriteOrder)
@@ -81,13 +81,13 @@ public sealed class PosStore : IDisposable
         var upP = AddParams(up, "$id", "$n", "$nl", "$a", "$u", "$us", "$pk", "$vp", "$ve", "$pr", "$hasPrice", "$ar", "$up", "$fav", "$favo");
         up.Prepare();
 
-        var delB = _cn.CreateCommand();
+        using var delB = _cn.CreateCommand();
         delB.Transaction = tx;
         delB.CommandText = "DELETE FROM barcodes WHERE ProductId=$id";
         var delBP = AddParams(delB, "$id");
         delB.Prepare();
 
-        var insB = _cn.CreateCommand();
+        using var insB = _cn.CreateCommand();
         insB.Transaction = tx;
         insB.CommandText = "INSERT INTO barcodes(Code,ProductId) VALUES($c,$id)";
         var insBP = AddParams(insB, "$c", "$id");

@@ -67,6 +67,8 @@ public static class ScaleAutodiscovery
     {
         foreach (var (proto, baud) in Attempts)
         {
+            // After the per-port timeout the port is given up: no reopening at the next speed.
+            if (holder.Killed) return null;
             ISerialTransport? t = null;
             try
             {
@@ -98,7 +100,7 @@ public static class ScaleAutodiscovery
             catch { /* no answer / IOException — next attempt */ }
             finally { try { t?.Dispose(); } catch { /* port closed */ } holder.T = null; }
         }
-        log?.Invoke($"{pc.Port}{DescSuffix(pc)}: нет ответа");
+        if (!holder.Killed) log?.Invoke($"{pc.Port}{DescSuffix(pc)}: нет ответа");
         return null;
     }
 
@@ -106,7 +108,8 @@ public static class ScaleAutodiscovery
     private sealed class Holder
     {
         public ISerialTransport? T;
-        public void KillQuietly() { try { T?.Dispose(); } catch { } }
+        public volatile bool Killed;
+        public void KillQuietly() { Killed = true; try { T?.Dispose(); } catch { } }
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ public readonly record struct CartTotals(
     decimal LineDiscounts,   // Скидки в строках = Σ строковых скидок
     decimal CartDiscount,    // Скидка на чек
     decimal Total,           // = ИТОГО = Σ LineTotal − CartDiscount
-    decimal Vat,             // НДС = Σ выделенного НДС (LineTotal × r / (100 + r)) по ставке товара; 0 при ставке ≤ 0
+    decimal Vat,             // НДС = Σ выделенного НДС (LineTotal за вычетом доли скидки на чек × r / (100 + r)) по ставке товара; 0 при ставке ≤ 0
     int LineCount,
     decimal Quantity);       // Количество = Σ Quantity
 
@@ -23,7 +23,7 @@ public sealed class Cart
     /// <summary>
     /// Добавить товар (штрихкод/поиск). Для штучного qty — добавляемое количество,
     /// для весового = взвешенное количество > 0. Одинаковые штучные
-    /// товары без скидки в строке сливаются в одну строку.
+    /// товары без скидки в строке сливаются в одну строку (с ценой с этикетки — только по той же цене).
     /// </summary>
     public Models.CartLine AddProduct(Models.PosProduct p, decimal qty = 1m, decimal? priceOverride = null)
     {
@@ -49,8 +49,10 @@ public sealed class Cart
             return line;
         }
         // Only a piece line with no discount is merged; a discounted line stays separate so its
-        // discount is not spread over the added quantity.
-        var existing = _lines.FirstOrDefault(l => l.ProductId == p.Id && !l.IsWeighed && l.Discount == 0);
+        // discount is not spread over the added quantity. An override price merges only into a line
+        // at that price, so the added units are charged at their own price.
+        var existing = _lines.FirstOrDefault(l => l.ProductId == p.Id && !l.IsWeighed && l.Discount == 0
+            && (priceOverride is null || l.UnitPrice == priceOverride));
         if (existing is not null)
         {
             // qty is not checked here, so a zero or negative value changes the quantity of the
@@ -105,8 +107,10 @@ public sealed class Cart
         // Clamped again because lines may have shrunk after the cart discount was set.
         var cartDiscount = Math.Min(CartDiscount, SumLineTotals());
         var total = Math.Max(0m, decimal.Round(SumLineTotals() - cartDiscount, 2));
+        // VAT is taken from the amount actually paid: each line loses its share of the cart discount.
+        var paidShare = SumLineTotals() > 0 ? (SumLineTotals() - cartDiscount) / SumLineTotals() : 0m;
         var vat = decimal.Round(
-            _lines.Sum(l => l.VatPercent <= 0 ? 0m : l.LineTotal * l.VatPercent / (100m + l.VatPercent)), 2);
+            _lines.Sum(l => l.VatPercent <= 0 ? 0m : l.LineTotal * paidShare * l.VatPercent / (100m + l.VatPercent)), 2);
 
         return new CartTotals(subtotal, lineDiscounts, cartDiscount, total, vat, _lines.Count, _lines.Sum(l => l.Quantity));
     }
