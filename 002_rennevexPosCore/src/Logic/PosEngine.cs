@@ -105,10 +105,11 @@ public sealed class Cart
         var subtotal = decimal.Round(_lines.Sum(l => l.UnitPrice * l.Quantity), 2);
         var lineDiscounts = _lines.Sum(l => l.Discount);
         // Clamped again because lines may have shrunk after the cart discount was set.
-        var cartDiscount = Math.Min(CartDiscount, SumLineTotals());
-        var total = Math.Max(0m, decimal.Round(SumLineTotals() - cartDiscount, 2));
+        var lineTotals = SumLineTotals();
+        var cartDiscount = Math.Min(CartDiscount, lineTotals);
+        var total = Math.Max(0m, decimal.Round(lineTotals - cartDiscount, 2));
         // VAT is taken from the amount actually paid: each line loses its share of the cart discount.
-        var paidShare = SumLineTotals() > 0 ? (SumLineTotals() - cartDiscount) / SumLineTotals() : 0m;
+        var paidShare = lineTotals > 0 ? (lineTotals - cartDiscount) / lineTotals : 0m;
         var vat = decimal.Round(
             _lines.Sum(l => l.VatPercent <= 0 ? 0m : l.LineTotal * paidShare * l.VatPercent / (100m + l.VatPercent)), 2);
 
