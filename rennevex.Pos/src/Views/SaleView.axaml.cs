@@ -18,9 +18,9 @@ namespace rennevex.Pos.Views
         public SaleView()
         {
             InitializeComponent();
-            // Строки чека рисует готовый шаблон строки (Build_3).
+            // Строки чека рисует готовый шаблон строки (LineTemplate).
             LinesList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ViewModels.SaleLineVm>(
-                (_, _) => (Control)XamlClosure_3.Build_3(null));
+                (_, _) => LineTemplate.Build());
             // Сканер «печатает» туда, где фокус: при показе экрана и после закрытия окна ввод снова
             // идёт в поле скана (после кнопок — из MainWindow).
             Loaded += (_, _) => { if (DataContext is SaleViewModel vm) vm.PropertyChanged += OnVmChanged; FocusInput(); };
@@ -48,14 +48,14 @@ namespace rennevex.Pos.Views
             if (field is { IsKeyboardFocusWithin: false }) field.Focus();
         }, DispatcherPriority.Loaded);
 
-        private partial class XamlClosure_3
+        private static class LineTemplate
         {
             /// <summary>
             /// Builds one cart line whose DataContext is the line item; the commands come from the
             /// enclosing ItemsControl's DataContext, so the row works only when hosted inside an
             /// ItemsControl.
             /// </summary>
-            public static object Build_3(IServiceProvider? serviceProvider)
+            public static Control Build()
             {
                 var row = new Border();
                 row.Classes.Add("row");
@@ -115,19 +115,19 @@ namespace rennevex.Pos.Views
                 sku.Bind(Visual.IsVisibleProperty, new Binding("!ShowVendor"));
                 info.Children.Add(sku);
 
-                var costWarning = new StackPanel();
-                costWarning.Orientation = Orientation.Horizontal;
-                costWarning.Spacing = 5d;
-                costWarning.Margin = new Thickness(0d, 4d, 0d, 0d);
-                costWarning.Bind(Visual.IsVisibleProperty, new Binding("StockWarning") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull });
-                info.Children.Add(costWarning);
+                var stockWarning = new StackPanel();
+                stockWarning.Orientation = Orientation.Horizontal;
+                stockWarning.Spacing = 5d;
+                stockWarning.Margin = new Thickness(0d, 4d, 0d, 0d);
+                stockWarning.Bind(Visual.IsVisibleProperty, new Binding("StockWarning") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull });
+                info.Children.Add(stockWarning);
 
                 var warningIcon = new TextBlock();
                 warningIcon.Text = "⚠";
                 warningIcon.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("PosWarn"));
                 warningIcon.FontSize = 13d;
                 warningIcon.VerticalAlignment = VerticalAlignment.Center;
-                costWarning.Children.Add(warningIcon);
+                stockWarning.Children.Add(warningIcon);
 
                 var warningText = new TextBlock();
                 warningText.Bind(TextBlock.TextProperty, new Binding("StockWarning"));
@@ -135,7 +135,7 @@ namespace rennevex.Pos.Views
                 warningText.FontSize = 13d;
                 warningText.FontWeight = FontWeight.Medium;
                 warningText.VerticalAlignment = VerticalAlignment.Center;
-                costWarning.Children.Add(warningText);
+                stockWarning.Children.Add(warningText);
 
                 var stepper = new Border();
                 Grid.SetColumn(stepper, 2);
@@ -160,7 +160,7 @@ namespace rennevex.Pos.Views
                 decrement.Classes.Add("stepbtn");
                 decrement.Content = "−";
                 // The line's own DataContext has no command; FindAncestor climbs to the
-                // ItemsControl and reads DecrementCommand from its DataContext. Placing the row
+                // ItemsControl and reads DecLineCommand from its DataContext. Placing the row
                 // outside an ItemsControl leaves the binding unresolved and the button does
                 // nothing.
                 decrement.Bind(Button.CommandProperty, new Binding("DataContext.DecLineCommand")
