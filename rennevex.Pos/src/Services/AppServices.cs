@@ -137,8 +137,7 @@ public sealed class AppServices
     /// <summary>Найти весы авто-подбором и подключить найденные.</summary>
     public async Task<bool> DiscoverScaleAsync(CancellationToken ct = default)
     {
-        var result = await Core.Hardware.ScaleAutodiscovery.DiscoverAsync(
-            AppendScaleLog, null, null, 1300, 4, 15000, false, ct);
+        var result = await Core.Hardware.ScaleAutodiscovery.DiscoverAsync(AppendScaleLog, ct: ct);
         // When nothing is found, the current scale and the saved settings stay as they are.
         if (result.Device is null) return false;
         SetScale(result.Device.Port, result.Device.Baud, result.Device.Proto);
@@ -176,7 +175,7 @@ public sealed class AppServices
             // токен уже обновлён параллельным запросом
             if (s.AccessToken != failedToken) return true;
 
-            var tokens = await Auth.RefreshAsync(s.ServerUrl, s.RefreshToken, default);
+            var tokens = await Auth.RefreshAsync(s.ServerUrl, s.RefreshToken);
             s.AccessToken = tokens.AccessToken;
             // Some refresh responses may not rotate the refresh token, so the old one is kept when
             // none comes back.

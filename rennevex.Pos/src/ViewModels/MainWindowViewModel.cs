@@ -71,7 +71,7 @@ public partial class MainWindowViewModel : ViewModelBase
         CurrentPage = new LoginViewModel(_svc) { OnLoggedIn = StartSession };
     }
 
-    /// <summary>Смена кассира (#1 из обратной связи): текущий кассир уходит, на вход встаёт другой —
+    /// <summary>Смена кассира: текущий кассир уходит, на вход встаёт другой —
     /// независимо от того, открыта ли чужая смена.</summary>
     [RelayCommand]
     private void SwitchCashier()
@@ -299,7 +299,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 else _sale?.PayCommand.Execute(null);
                 break;
             case "Delete": _sale?.RemoveSelectedCommand.Execute(null); break;
-            case "F9": ShowReturnCommand.Execute(null); break; // возврат — из любого экрана (#4: раньше только с грида продажи)
+            case "F9": ShowReturnCommand.Execute(null); break; // возврат — из любого экрана
             // Escape works in priority order: close the popup, then leave the shift or return
             // page, and only then clear the receipt.
             case "Escape":
@@ -363,7 +363,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void ClosePayment() { IsPaymentOpen = false; Payment = null; }
 
-    /// <summary>Обратно на кассу из экрана смены (ADR-016, #3 обратной связи): открытая смена больше
+    /// <summary>Обратно на кассу из экрана смены (ADR-016): открытая смена больше
     /// не хоронит грид — возврат и отложенные чеки снова в один клик, начатый чек не теряется.</summary>
     private void BackToSale() { if (_sale is not null) CurrentPage = _sale; else ShowSale(); }
     [RelayCommand] private void ShowReturn() => CurrentPage = _svc is not null

@@ -44,7 +44,7 @@ public partial class SaleViewModel : ViewModelBase
     // === Строки чека ===
     public ObservableCollection<SaleLineVm> Lines { get; } = new();
 
-    // === Избранные (full_process.html § Избранные, И9) ===
+    // === Избранные (full_process.html § Избранные) ===
     public ObservableCollection<PosProduct> Favorites { get; } = new();
 
     [ObservableProperty]
@@ -327,7 +327,7 @@ public partial class SaleViewModel : ViewModelBase
         AddProduct(product, qty, price);
     }
 
-    // === Открытие смены из кассы (S2/B-точка: POS de-jargon) ===
+    // === Открытие смены из кассы ===
     [ObservableProperty]
     private bool _isShiftOpenPromptOpen;
 
@@ -408,7 +408,7 @@ public partial class SaleViewModel : ViewModelBase
 
         // The cart is cleared only after the commit returns; if it throws, the receipt stays on
         // screen.
-        var result = await _svc.Checkout.CommitAsync(_cart, cash, card, change, false, null, null);
+        var result = await _svc.Checkout.CommitAsync(_cart, cash, card, change);
         _cart.Clear();
         Lines.Clear();
         SelectedLine = null;
@@ -421,7 +421,7 @@ public partial class SaleViewModel : ViewModelBase
         SaleCommitted?.Invoke(result);
     }
 
-    // === Быстрое создание товара (И7 / P12 / H2) ===
+    // === Быстрое создание товара ===
     [ObservableProperty]
     private bool _isQuickCreateOpen;
 
