@@ -17,7 +17,7 @@ public interface ITokenStore
 public class FileTokenStore : ITokenStore
 {
     private readonly string _path;
-    private static readonly JsonSerializerOptions J = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     public FileTokenStore(string path) => _path = path;
 
@@ -32,7 +32,7 @@ public class FileTokenStore : ITokenStore
 
     public void Save(PosSession session)
     {
-        var json = JsonSerializer.Serialize(session, J);
+        var json = JsonSerializer.Serialize(session, JsonOptions);
         // The file is written before the mode is changed, so a newly created file briefly has the
         // default permissions.
         File.WriteAllText(_path, Protect(json));
@@ -52,7 +52,7 @@ public class FileTokenStore : ITokenStore
         if (!File.Exists(_path)) return null;
         // A corrupt or unreadable file, or one Unprotect cannot reverse, is treated as no session,
         // so the user simply signs in again.
-        try { return JsonSerializer.Deserialize<PosSession>(Unprotect(File.ReadAllText(_path)), J); }
+        try { return JsonSerializer.Deserialize<PosSession>(Unprotect(File.ReadAllText(_path)), JsonOptions); }
         catch { return null; }
     }
 

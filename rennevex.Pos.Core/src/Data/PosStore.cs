@@ -12,7 +12,7 @@ namespace rennevex.Pos.Core.Data;
 /// </summary>
 public sealed class PosStore : IDisposable
 {
-    private static readonly JsonSerializerOptions J = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly SqliteConnection _cn;
 
     public PosStore(string dbPath)
@@ -138,28 +138,28 @@ public sealed class PosStore : IDisposable
         insB.Dispose();
 
         // Цена, пришедшая в дельте цен, но без обновления самой карточки товара.
-        var pricedIds = new HashSet<Guid>(sync.Products.Select(p => p.Id));
+        var upsertedIds = new HashSet<Guid>(sync.Products.Select(p => p.Id));
         // Products already upserted above got their price from the map there; this pass only
         // touches ids that came with a price but no card. An id with no local row updates nothing.
         foreach (var (productId, amount) in priceMap)
         {
-            if (pricedIds.Contains(productId)) continue;
-            using var up2 = _cn.CreateCommand();
-            up2.Transaction = tx;
-            up2.CommandText = "UPDATE products SET Price=$pr WHERE Id=$id";
-            Bind(up2, "$pr", amount.ToString(CultureInfo.InvariantCulture));
-            Bind(up2, "$id", productId.ToString());
-            up2.ExecuteNonQuery();
+            if (upsertedIds.Contains(productId)) continue;
+            using var setPrice = _cn.CreateCommand();
+            setPrice.Transaction = tx;
+            setPrice.CommandText = "UPDATE products SET Price=$pr WHERE Id=$id";
+            Bind(setPrice, "$pr", amount.ToString(CultureInfo.InvariantCulture));
+            Bind(setPrice, "$id", productId.ToString());
+            setPrice.ExecuteNonQuery();
         }
 
         // Удалённые на сервере товары переводим в архив.
         foreach (var id in sync.DeletedProductIds)
         {
-            using var del = _cn.CreateCommand();
-            del.Transaction = tx;
-            del.CommandText = "UPDATE products SET IsArchived=1 WHERE Id=$id";
-            Bind(del, "$id", id.ToString());
-            del.ExecuteNonQuery();
+            using var archive = _cn.CreateCommand();
+            archive.Transaction = tx;
+            archive.CommandText = "UPDATE products SET IsArchived=1 WHERE Id=$id";
+            Bind(archive, "$id", id.ToString());
+            archive.ExecuteNonQuery();
         }
 
         // Полный снимок — очищаем кэш перед записью,
@@ -358,7 +358,7 @@ public sealed class PosStore : IDisposable
                             ON CONFLICT(ClientSaleId) DO NOTHING
             """;
         Bind(cmd, "$id", sale.ClientSaleId.ToString());
-        Bind(cmd, "$j", JsonSerializer.Serialize(sale, J));
+        Bind(cmd, "$j", JsonSerializer.Serialize(sale, JsonOptions));
         Bind(cmd, "$t", DateTime.UtcNow.ToString("O"));
         cmd.ExecuteNonQuery();
     }
@@ -373,7 +373,7 @@ public sealed class PosStore : IDisposable
         using var r = cmd.ExecuteReader();
         var list = new List<PosSaleDto>();
         while (r.Read())
-            list.Add(JsonSerializer.Deserialize<PosSaleDto>(r.GetString(0), J)!);
+            list.Add(JsonSerializer.Deserialize<PosSaleDto>(r.GetString(0), JsonOptions)!);
         return list;
     }
 

@@ -16,7 +16,7 @@ namespace rennevex.Pos.Core.Hardware;
 //  Полезная нагрузка — ASCII‑строка веса, последний её байт сохраняется как контрольный.
 // =====================================================================================
 
-public static partial class MassaK
+public static class MassaK
 {
     public const byte ENQ = 0x05, ACK = 0x06, DC1 = 0x11;
     public const byte SOH = 0x01, STX = 0x02, ETX = 0x03, EOT = 0x04;

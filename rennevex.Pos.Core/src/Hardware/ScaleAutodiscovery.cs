@@ -75,7 +75,7 @@ public static class ScaleAutodiscovery
                 t = make(pc.Port, baud);
                 // Published before Open so that a timeout can dispose a port that hangs while
                 // opening.
-                holder.T = t;
+                holder.Transport = t;
                 t.Open();
                 // The timeouts here are shorter and there is a single handshake, so every speed
                 // fits within the per-port time limit.
@@ -98,7 +98,7 @@ public static class ScaleAutodiscovery
                 return null;   // no point trying other speeds
             }
             catch { /* no answer / IOException — next attempt */ }
-            finally { try { t?.Dispose(); } catch { /* port closed */ } holder.T = null; }
+            finally { try { t?.Dispose(); } catch { /* port closed */ } holder.Transport = null; }
         }
         if (!holder.Killed) log?.Invoke($"{pc.Port}{DescSuffix(pc)}: нет ответа");
         return null;
@@ -107,9 +107,9 @@ public static class ScaleAutodiscovery
     /// <summary>Holds the port being probed, so a timeout can dispose it and break a blocking read.</summary>
     private sealed class Holder
     {
-        public ISerialTransport? T;
+        public ISerialTransport? Transport;
         public volatile bool Killed;
-        public void KillQuietly() { Killed = true; try { T?.Dispose(); } catch { } }
+        public void KillQuietly() { Killed = true; try { Transport?.Dispose(); } catch { } }
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ public static class SerialScaleReader
             // A negative value is the transport's timeout signal, so the line is cut short and
             // returned as read so far.
             if (b < 0) break;
-            if (b == (byte)'\r' || b == (byte)'\n')
+            if (b == '\r' || b == '\n')
             {
                 if (sb.Length > 0) break;   // end of the line
                 continue;                     // skip leading CRLF

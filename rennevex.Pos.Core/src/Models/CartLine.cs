@@ -21,7 +21,7 @@ public sealed class CartLine
     public decimal LineTotal => Math.Max(0m, decimal.Round(UnitPrice * Quantity, 2) - Discount);
 
     /// <summary>Подпись «количество»: «×3» для штук, «0,115 кг × 1200 ₸/кг» для весового.</summary>
-    public string WeighedQtyText => IsWeighed
+    public string QuantityText => IsWeighed
         ? $"{Quantity.ToString("0.###", CultureInfo.GetCultureInfo("ru-RU"))} {UnitShort} × {UnitPrice:N0} ₸/{UnitShort}"
         : $"×{Quantity:0}";
 }

@@ -16,7 +16,7 @@ public sealed class SyncService
     private readonly IServerApi _api;
     // Полностью сериализуем отправку продаж: формируем батч → отправляем → помечаем Sent/Failed.
     // Защищает от параллельных вызовов в одной копии кассы.
-    private readonly SemaphoreSlim _push = new(1, 1);
+    private readonly SemaphoreSlim _pushLock = new(1, 1);
 
     public SyncService(PosStore store, IServerApi api)
     {
@@ -38,13 +38,13 @@ public sealed class SyncService
     /// Отправить несинхронизированные продажи. Ключ батча = стабильный хеш из id продаж:
     /// если связь порвалась до ответа, повтор точно такого же набора продаж вернёт «уже синхронизировано»,
     /// а не задвоит чек. Принято → пометить Sent; ошибка → пометить Failed.
-    /// Весь push сериализуется (<see cref="_push"/>).
+    /// Весь push сериализуется (<see cref="_pushLock"/>).
     /// </summary>
     public async Task<PushResult> PushSalesAsync(CancellationToken ct = default)
     {
-        await _push.WaitAsync(ct);
+        await _pushLock.WaitAsync(ct);
         try { return await PushSalesCoreAsync(ct); }
-        finally { _push.Release(); }
+        finally { _pushLock.Release(); }
     }
 
     private async Task<PushResult> PushSalesCoreAsync(CancellationToken ct)

@@ -1,7 +1,7 @@
 namespace rennevex.Shared.Pos.V1;
 
 /// <summary>
-/// Результат пакетной загрузки продаж одной смены прасола (Phase 3, ADR-003, agro.md 8.10).
+/// Результат пакетной загрузки продаж одной смены прасола (ADR-003, agro.md 8.10).
 /// POS передаёт <see cref="IdempotencyKey"/> для повтора; при
 /// <see cref="ReplayedFromCache"/> = <c>true</c> сервер вернул закэшированный
 /// результат без повторной обработки (защита от двойного списания при
@@ -9,7 +9,7 @@ namespace rennevex.Shared.Pos.V1;
 /// </summary>
 public record PosSaleBatchResponse
 {
-    /// <summary>Зеркалирует <see cref="PosSaleBatchRequest.IdempotencyKey"/>.</summary>
+    /// <summary>Зеркалирует <see cref="PosSaleBatchDto.IdempotencyKey"/>.</summary>
     public required Guid IdempotencyKey { get; init; }
 
     /// <summary>Успешно создано чеков (idempotent: повторный push не дублирует).</summary>
