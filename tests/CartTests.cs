@@ -57,7 +57,7 @@ public class CartTests
     {
         var cart = new Cart();
         var a = cart.AddProduct(Product(100m), 2m);
-        var b = cart.AddProduct(Product(50m));
+        cart.AddProduct(Product(50m));
 
         cart.SetLineDiscount(a, 500m);
         Assert.Equal(200m, a.Discount);

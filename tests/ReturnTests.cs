@@ -20,7 +20,7 @@ public class ReturnTests(Server server) : IClassFixture<Server>
         var line = Assert.Single(vm.Lines);
         vm.AdjustUp(line);
         vm.AdjustUp(line);
-        vm.Adjust(line);
+        vm.AdjustDown(line);
         await vm.Commit();
         Assert.Equal("Возврат по чеку 1 оформлен: 520 ₸ наличными", vm.Status);
         Assert.Equal("ВОЗВРАТ", ((TestPrinter)svc.Printer).Docs.Last().Title);

@@ -6,6 +6,7 @@ using rennevex.Pos.Core.Auth;
 using rennevex.Pos.Core.Data;
 using rennevex.Pos.Hardware;
 using rennevex.Pos.Services;
+using rennevex.Shared.Pos.V1;
 
 namespace rennevex.Pos.Tests;
 
@@ -45,7 +46,7 @@ public class Server : IDisposable
         using var http = new HttpClient();
         for (var sw = Stopwatch.StartNew(); ; Thread.Sleep(100))
         {
-            try { http.GetAsync(Url + "/api/pos/v1/version").GetAwaiter().GetResult(); return; }
+            try { http.GetAsync(Url + PosContract.Version).GetAwaiter().GetResult(); return; }
             catch (HttpRequestException) when (sw.Elapsed < TimeSpan.FromSeconds(30) && !_proc.HasExited) { }
         }
     }

@@ -40,15 +40,15 @@ public partial class App : Application
         {
             if (DemoMode)
             {
-                var demoWin = new MainWindowViewModel();
+                var demoVm = new MainWindowViewModel();
                 // DemoPay only has an effect together with DemoMode. Program sets both flags for
                 // --demo-pay.
                 if (DemoPay)           // демо: сразу экран оплаты+печати — для скриншотов
                 {
-                    demoWin.Payment = PaymentViewModel.SampleCash();
-                    demoWin.IsPaymentOpen = true;
+                    demoVm.Payment = PaymentViewModel.SampleCash();
+                    demoVm.IsPaymentOpen = true;
                 }
-                desktop.MainWindow = new MainWindow { DataContext = demoWin, WindowState = WindowState.Maximized };
+                desktop.MainWindow = new MainWindow { DataContext = demoVm, WindowState = WindowState.Maximized };
             }
             else
             {

@@ -39,17 +39,17 @@ public static class SmokeRunner
         var seedMs = init.ElapsedMilliseconds;
 
         // поиск по штрихкоду / имени
-        var sw1 = Stopwatch.StartNew();
+        var barcodeTimer = Stopwatch.StartNew();
         // The first seeded barcode is 4870000000000, so this code is the sixth product (i = 5) and
         // exists in both the 50 and the 30 000 catalog.
         var byBarcode = store.FindByBarcode("4870000000005");
-        sw1.Stop();
+        barcodeTimer.Stop();
 
-        var sw2 = Stopwatch.StartNew();
+        var nameTimer = Stopwatch.StartNew();
         // Up to 20 name matches; with "Товар N" names this matches "Товар 1", "Товар 10" and so
         // on, depending on how SearchByName compares case.
         var byName = store.SearchByName("товар 1", 20);
-        sw2.Stop();
+        nameTimer.Stop();
 
         // сборка корзины: 2 × seeded[0] + 1 × seeded[1], оплата с запасом 500 ₸
         var cart = new Cart();
@@ -85,16 +85,16 @@ public static class SmokeRunner
         var batch = store.PendingSales(200).Select(s => s.ClientSaleId);
         // The same pending batch must always give the same key, so a resent batch is recognised as
         // a duplicate.
-        var key1 = SyncService.StableBatchKey(batch);
+        var batchKey = SyncService.StableBatchKey(batch);
 
         Log("=== POS smoke ===");
         Log($"ОС: {RuntimeInformation.OSDescription}");
         Log($"Холодный старт (процесс→логика): {processStartMs:F0} мс");
         Log($"Каталог засеян: {store.ProductCount()} товаров за {seedMs} мс");
-        Log($"Поиск по штрихкоду: {(byBarcode is null ? "НЕ найден" : byBarcode.Name)} за {sw1.Elapsed.TotalMilliseconds:F2} мс");
-        Log($"Поиск по имени: {byName.Count} совпадений за {sw2.Elapsed.TotalMilliseconds:F2} мс");
+        Log($"Поиск по штрихкоду: {(byBarcode is null ? "НЕ найден" : byBarcode.Name)} за {barcodeTimer.Elapsed.TotalMilliseconds:F2} мс");
+        Log($"Поиск по имени: {byName.Count} совпадений за {nameTimer.Elapsed.TotalMilliseconds:F2} мс");
         Log($"Чек: {totals.LineCount} поз., итог {totals.Total} ₸; оплата {pay.Paid} ₸ → сдача {pay.Change} ₸ (достаточно: {pay.Sufficient})");
-        Log($"Очередь офлайн: {pending} чеков (ожид. 5); idempotency-ключ батча: {key1}");
+        Log($"Очередь офлайн: {pending} чеков (ожид. 5); idempotency-ключ батча: {batchKey}");
         Log($"Смена: должно {expected} ₸, факт 14775 ₸, разница {diff} ₸");
         Log($"Всего инициализация+сценарий: {init.ElapsedMilliseconds} мс");
 

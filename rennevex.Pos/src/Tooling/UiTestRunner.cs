@@ -105,9 +105,9 @@ public static class UiTestRunner
         // Текст действительно дошёл до отрисованного дерева визуалов.
         var texts = view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Check(texts.Any(t => t == "Кофе молотый 250г"), "название отрисовано в дереве");
-        // Pr keeps only digits, so "1 290 ₸" and "1290 ₸" both match regardless of group
+        // DigitsOnly keeps only digits, so "1 290 ₸" and "1290 ₸" both match regardless of group
         // separators.
-        Check(texts.Any(t => t != null && t.Contains('₸') && Pr(t) == "1290"),
+        Check(texts.Any(t => t != null && t.Contains('₸') && DigitsOnly(t) == "1290"),
             "ИТОГО отрисовано (1290 ₸)");
 
         // Второй скан того же кода → +1 к количеству у существующей позиции (2 шт).
@@ -179,7 +179,7 @@ public static class UiTestRunner
     /// <summary>
     /// A null input gives an empty string.
     /// </summary>
-    internal static string Pr(string s) => new((s ?? "").Where(char.IsDigit).ToArray());
+    internal static string DigitsOnly(string s) => new((s ?? "").Where(char.IsDigit).ToArray());
 
     /// <summary>Заглушка принтера: печать ничего не делает.</summary>
     private sealed class NullPrinter : IReceiptPrinter

@@ -76,7 +76,7 @@ public partial class ReturnViewModel : ViewModelBase
     }
 
     /// <summary>«−»: на единицу меньше, не ниже нуля.</summary>
-    public void Adjust(ReturnLineVm line)
+    public void AdjustDown(ReturnLineVm line)
     {
         line.Qty = Math.Max(0m, line.Qty - 1);
         Recalc();

@@ -40,7 +40,7 @@ public static class Brand
     {
         try
         {
-            using var s = AssetLoader.Open(new Uri("avares://rennevex.Pos/Assets/prinevex.ico"));
+            using var s = AssetLoader.Open(new Uri(Pkg + "prinevex.ico"));
             window.Icon = new WindowIcon(s);
         }
         catch { /* нет иконки — окно без неё */ }
