@@ -207,7 +207,7 @@ public static class ScreenshotRunner
     private static Control ShellDark()
     {
         // Тёмная тема: переключается ThemeVariant приложения, вёрстка оболочки та же.
-        var app = global::Avalonia.Application.Current;
+        var app = Application.Current;
         // This sets the theme on the whole Application and nothing here sets it back, so every
         // window built after this one is also dark. The dark shot must stay last in the list.
         if (app is not null) app.RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
